@@ -9,8 +9,6 @@ using System.Threading;
 using System.IO;
 using System.Text;
 
-using CanPort;
-using etray_core.XpfReader;
 using Microsoft.Win32;
 
 

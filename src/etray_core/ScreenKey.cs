@@ -1,0 +1,3 @@
+namespace etray_core {
+	public enum ScreenKey { Main, End }
+}
