@@ -81,6 +81,42 @@ namespace etray_smartdevice {
             return (((DeviceType) << 16) | ((Access) << 14) | ((Function) << 2) | (Method));
 		}
 
+		public EtrayForm() {
+			InitializeComponent();
+			determinePicocomType();
+			checkRegistry();
+			getArialUniOutOfStandardFolder();
+			new BacklightCtrlSmartDevice();
+			controller = new ViewController();
+			if (!SettingsSingleton.getInstance().SimulateBackend) {
+				canReaderWriter = CanReaderWriter.getInstance();
+				canReaderWriter.startupInterface();
+			}
+			// GENERIC_READ | GENERIC_WRITE, OPEN_EXISTING; INVALID_HANDLE_VALUE means no DIO driver
+			DIOhandle = CECreateFileW("DIO1:", 0xC0000000, 0, IntPtr.Zero, 3, 0, IntPtr.Zero);
+			if (DIOhandle == new IntPtr(-1)) {
+				DIOhandle = IntPtr.Zero;
+			}
+			left += new Event(OnLeft);
+			right += new Event(OnRight);
+			pressed += new Event(OnPressed);
+			released += new Event(OnReleased);
+			state = States.INIT;
+			encoderThread = new Thread(new ThreadStart(rotaryEncoder));
+			encoderThread.Start();
+			this.Closing += new CancelEventHandler(EtrayForm_Closing);
+		}
+
+		/// <summary>
+		/// The first close starts the orderly shutdown instead; its Application.Exit closes the form.
+		/// </summary>
+		private void EtrayForm_Closing(object sender, CancelEventArgs e) {
+			if (shutdownTimer == null) {
+				e.Cancel = true;
+				closeApplication(sender, e);
+			}
+		}
+
 		/// <summary>
 		/// If the file being removed is the selected one, the selection falls back to the default
 		/// before the delete, so settings never point at a deleted file.
@@ -102,7 +138,7 @@ namespace etray_smartdevice {
 			}
 			TraceMonitor.Write(@"\FFSDISK\FONTS\ARIALUNI.TTF found");
 
-			RegistryKey fontPath = Registry.LocalMachine.OpenSubKey(@"\System\Explorer\Shell Folders", true);
+			RegistryKey fontPath = Registry.LocalMachine.OpenSubKey(@"System\Explorer\Shell Folders", true);
 			if (fontPath == null) {
 				TraceMonitor.Write(@"Registry key \System\Explorer\Shell Folders can not be opened");
 			} else {
@@ -197,7 +233,7 @@ namespace etray_smartdevice {
             }
 
             try {
-                key = Registry.LocalMachine.OpenSubKey("\\Drivers\\BuiltIn\\CAN1", true);
+                key = Registry.LocalMachine.OpenSubKey("Drivers\\BuiltIn\\CAN1", true);
                 if (key != null) {
                     // Both flags start true, so a value that is absent from the key is written as
                     // well as one that differs.
