@@ -38,15 +38,15 @@ namespace etray_smartdevice.Tests {
 			Assert.Equal("123#0102AB\n", File.ReadAllText("CID1.tx"));
 			Assert.Contains("CAN rx 0x321: DE-AD", Receive("321#DEAD", "CAN rx"));
 
-			string reopened = Receive("BUS_OFF", "Reinit can interface");
+			// the port has opened again once openCANPort traces the timeouts
+			string reopened = Receive("BUS_OFF", "WriteTotalTimeoutMultiplier");
 			Assert.Contains("BUS_ERROR", reopened);
-			Thread.Sleep(300);
+			Assert.Contains("Reinit can interface", reopened);
 			Assert.Contains("CAN rx 0x7FF: 42", Receive("7FF#42", "CAN rx"));
 
 			long mark = Unit.TraceMark();
 			can.changeBaudRate(BridgeConnector.CANBaudRate.Baud1M);
-			Assert.Contains("Reinit can interface", Unit.TraceSince(mark, "Reinit can interface"));
-			Thread.Sleep(300);
+			Assert.Contains("Reinit can interface", Unit.TraceSince(mark, "WriteTotalTimeoutMultiplier"));
 			Assert.Contains("CAN rx 0x100: ", Receive("100#", "CAN rx"));
 
 			mark = Unit.TraceMark();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -22,12 +21,18 @@ namespace etray_smartdevice.Tests {
 			Assert.Single(Regex.Matches(trace, "KeyUp Left"));
 		}
 
-		static void Dio(int offset, byte value, long mark, string traced) {
+		/// <summary>
+		/// Sets one pin of the DIO driver in place and returns the trace once it holds traced.
+		/// </summary>
+		static string Dio(int offset, byte value, string traced) {
+			long mark = Unit.TraceMark();
 			using (FileStream dio = new FileStream("DIO1", FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) {
 				dio.Seek(offset, SeekOrigin.Begin);
 				dio.WriteByte(value);
 			}
-			Assert.Contains(traced, Unit.TraceSince(mark, traced));
+			string trace = Unit.TraceSince(mark, traced);
+			Assert.Contains(traced, trace);
+			return trace;
 		}
 
 		[Fact]
@@ -37,20 +42,16 @@ namespace etray_smartdevice.Tests {
 			File.WriteAllBytes("DIO1", pins);
 			try {
 				Unit.RunForm(delegate(EtrayForm form) {
-					Thread.Sleep(2500); // the encoder starts polling 2 s after the start
 					// encoder A is byte 11, B byte 9: 00, 01, 11, 10, 00 turns right
 					long mark = Unit.TraceMark();
-					Dio(9, 1, mark, "KeyUp Right");
-					Dio(11, 1, mark, "KeyUp Right");
-					Dio(9, 0, mark, "KeyUp Right");
-					Dio(11, 0, mark, "KeyUp Right");
+					Dio(9, 1, "KeyUp Right");
+					Dio(11, 1, "KeyUp Right");
+					Dio(9, 0, "KeyUp Right");
+					Dio(11, 0, "KeyUp Right");
 					Assert.Equal(4, Regex.Matches(Unit.TraceSince(mark, "KeyUp Right"), "KeyDown Right").Count);
-					mark = Unit.TraceMark();
-					Dio(11, 1, mark, "KeyUp Left");
-					mark = Unit.TraceMark();
-					Dio(2, 0, mark, "KeyDown Enter");
-					Assert.DoesNotContain("KeyUp Enter", Unit.TraceSince(mark, "KeyDown Enter"));
-					Dio(2, 1, mark, "KeyUp Enter");
+					Dio(11, 1, "KeyUp Left");
+					Assert.DoesNotContain("KeyUp Enter", Dio(2, 0, "KeyDown Enter"));
+					Dio(2, 1, "KeyUp Enter");
 				}, Unit.Nothing);
 			} finally {
 				File.Delete("DIO1");
