@@ -60,6 +60,7 @@ namespace etray_smartdevice.Tests {
 
 		[Fact]
 		public void The_start_reads_the_module_type_and_sets_the_device_registry() {
+			Settings.PicoComType before = SettingsSingleton.getInstance().PicoComModuleType;
 			Registry.LocalMachine.CreateSubKey("Ident").SetValue("Name", "PicoCom4");
 			Registry.LocalMachine.CreateSubKey("drivers\\display\\LCD\\mode20").SetValue("contrastenable", 0);
 			RegistryKey can = Registry.LocalMachine.CreateSubKey("Drivers\\BuiltIn\\CAN1");
@@ -85,7 +86,7 @@ namespace etray_smartdevice.Tests {
 				Assert.Equal(@"\FFSDISK\FONTS", folders.GetValue("Fonts"));
 				Assert.False(File.Exists(@"\FFSDISK\FONTS\ARIALUNI.TTF"));
 			} finally {
-				SettingsSingleton.getInstance().PicoComModuleType = Settings.PicoComType.PicoCom3_16k;
+				SettingsSingleton.getInstance().PicoComModuleType = before;
 				foreach (string key in new string[] { "Ident", "drivers", "Explorer", "System" }) {
 					Registry.LocalMachine.DeleteSubKeyTree(key, false);
 				}

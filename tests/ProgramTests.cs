@@ -14,6 +14,7 @@ namespace etray_smartdevice.Tests {
 			File.WriteAllText(font, "old");
 			File.WriteAllText(font + "_UPDATE", "new");
 			SettingsSingleton.getInstance().NavigationEnabled = false;
+			SettingsSingleton.getInstance().LogCANMessages = false;
 			long mark = Unit.TraceMark();
 			MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 			try {
