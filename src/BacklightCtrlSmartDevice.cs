@@ -37,6 +37,9 @@ namespace etray_smartdevice
 		[DllImport("coredll.dll", SetLastError = true)]
 		static extern IntPtr GetDC(IntPtr hwnd);
 
+		[DllImport("coredll.dll", SetLastError = true)]
+		static extern int ReleaseDC(IntPtr hwnd, IntPtr hdc);
+
         public BacklightCtrlSmartDevice()   
         {
             BacklightCtrl.setInstance(this);
@@ -71,6 +74,7 @@ namespace etray_smartdevice
             
 
             returncode = ExtEscape(hdc, CONTRASTCOMMAND, 8, inBuffer, 0, System.IntPtr.Zero);
+            ReleaseDC(IntPtr.Zero, hdc);
 
             TraceMonitor.Debug(string.Format("BacklightCtrl.ApplyNewValue({0})", Contrast));
         }
@@ -81,27 +85,28 @@ namespace etray_smartdevice
         /// </summary>
         public override void safeRegistry(bool force)
         {
-            RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("ControlPanel\\Keybd", true);
-
-            if (rk != null)
+            using (RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("ControlPanel\\Keybd", true))
             {
-                int c = Contrast;
-                if (SettingsSingleton.getInstance().PicoComModuleType == Settings.PicoComType.ThermometerSpecial || SettingsSingleton.getInstance().PicoComModuleType == Settings.PicoComType.AW121114Special)
+                if (rk != null)
                 {
-                    c = 4095 - c;
-                }
+                    int c = Contrast;
+                    if (SettingsSingleton.getInstance().PicoComModuleType == Settings.PicoComType.ThermometerSpecial || SettingsSingleton.getInstance().PicoComModuleType == Settings.PicoComType.AW121114Special)
+                    {
+                        c = 4095 - c;
+                    }
 
-                // The cast needs an existing Contrast value stored as an int; a missing value
-                // throws here.
-                int value = (int)rk.GetValue("Contrast");
-                if ((value != c) || force)
-                {
-                    value = c;
+                    // The cast needs an existing Contrast value stored as an int; a missing value
+                    // throws here.
+                    int value = (int)rk.GetValue("Contrast");
+                    if ((value != c) || force)
+                    {
+                        value = c;
 
-                    rk.SetValue("Contrast", value);
+                        rk.SetValue("Contrast", value);
 
-                    value = (int)rk.GetValue("Contrast");
-                    rk.Flush();
+                        value = (int)rk.GetValue("Contrast");
+                        rk.Flush();
+                    }
                 }
             }
         }

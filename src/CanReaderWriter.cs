@@ -145,11 +145,13 @@ namespace etray_smartdevice
         }
 
         /// <summary>
-        /// Only drops the reference. The next openCANPort creates a new CanPort on the same device
-        /// name.
+        /// Closes the port and drops the reference, so the next openCANPort can open the same
+        /// device again.
         /// </summary>
         private void closeCANPort()
         {
+            if (pCAN_Read != null)
+                pCAN_Read.Close();
             pCAN_Read = null;
         }
 
@@ -183,6 +185,7 @@ namespace etray_smartdevice
             if (state != ReaderWriterStates.INIT) return;
             if (!openCANPort())
             {
+                closeCANPort();
                 state = ReaderWriterStates.FAIL;
                 return;
             }
@@ -214,6 +217,7 @@ namespace etray_smartdevice
                     closeCANPort();
                     if (!openCANPort())
                     {
+                        closeCANPort();
                         state = ReaderWriterStates.FAIL;
                         TraceMonitor.Write("Reinit can interface failed");
                         break;

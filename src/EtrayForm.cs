@@ -34,7 +34,7 @@ namespace etray_smartdevice {
 		System.Windows.Forms.Timer shutdownTimer;
 		bool shutDownFinalWait = false;
 
-		private bool currentlyPressed = false;
+		private Keys currentlyPressed = Keys.None;
 
 		public delegate void Event();
 
@@ -167,6 +167,7 @@ namespace etray_smartdevice {
 					fontPath.SetValue("Fonts", @"\FFSDISK\FONTS");
 					fontPath.Flush();
 				}
+				fontPath.Close();
 			}
 			TraceMonitor.Flush();
 		}
@@ -181,6 +182,7 @@ namespace etray_smartdevice {
 				tcpKey = tcpKey = Registry.LocalMachine.OpenSubKey(@"Ident", false);
 				if (tcpKey != null) {
 					string str = (string)tcpKey.GetValue("Name");
+					tcpKey.Close();
 					TraceMonitor.Write(string.Format("DeterminePicocomType from history, str == {0}", str));
 					TraceMonitor.Flush();
 					// A missing Name value gives null, so ToUpper throws; the catch below logs it
@@ -226,6 +228,7 @@ namespace etray_smartdevice {
                         i = (int)key.GetValue("contrastenable");
                         key.Flush();
                     }
+                    key.Close();
                 }
             } catch (System.Exception ex) {
                 TraceMonitor.Write(string.Format("Set contrastenable in history failed {0}", ex.Message));
@@ -268,6 +271,7 @@ namespace etray_smartdevice {
                         key.Flush();
                         TraceMonitor.Write(string.Format("Set TxMode={0} in history", cur));
                     }
+                    key.Close();
                 }
             } catch (System.Exception ex) {
                 TraceMonitor.Write(string.Format("Set CAN-Baudrate in history failed {0}", ex.Message));
@@ -291,6 +295,7 @@ namespace etray_smartdevice {
                             key.Flush();
                         }
                     }
+                    key.Close();
                 }
             } catch (System.Exception ex) {
                 TraceMonitor.Write(string.Format("Remove icons in history failed {0}", ex.Message));
@@ -402,15 +407,16 @@ namespace etray_smartdevice {
             System.Drawing.SolidBrush backgroundBrush = new System.Drawing.SolidBrush(Color.White);
 			// Fills only the configured display area, not the form's client area.
 			g.FillRectangle(backgroundBrush, new Rectangle(0, 0, SettingsSingleton.getInstance().DisplaySize.Width, SettingsSingleton.getInstance().DisplaySize.Height));
+			backgroundBrush.Dispose();
 		}
 
 
 		private void EtrayForm_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {
 			// only if different from last time
-			if (currentlyPressed) {
+			if (currentlyPressed == e.KeyCode) {
 				return;
 			}
-			currentlyPressed = true;
+			currentlyPressed = e.KeyCode;
 			controller.userEvent(sender, new KeyDownEventArgs(e));
 		}
 
@@ -420,7 +426,7 @@ namespace etray_smartdevice {
 		}
 
 		private void EtrayForm_KeyUp(object sender, System.Windows.Forms.KeyEventArgs e) {
-			currentlyPressed = false;
+			currentlyPressed = Keys.None;
 			controller.userEvent(sender, new KeyUpEventArgs(e));
 		}
 
@@ -548,9 +554,7 @@ namespace etray_smartdevice {
 			pinBuffer = BitConverter.GetBytes(u);
 
 			result = DeviceIoControlCE (DIOhandle, IList_SDPCPCIIO_DBG_REQUEST_INTERRUPT, pinBuffer, 4, null, 0, ref lpBytesReturned, System.IntPtr.Zero);
-			// result is overwritten with the last error code, so this returns true only when that
-			// code is nonzero.
-			result = CESGetLastError ();
+			CESGetLastError ();
 
 			if(result == 0)
 				return false;
@@ -632,8 +636,7 @@ namespace etray_smartdevice {
 
 			uint pinBufferLength = (uint)pinBuffer.Length;
 			result = DeviceIoControlCE (DIOhandle, IOCTL_SDPCPCIIO_DBG_RELEASE_INTERRUPT, pinBuffer, pinBufferLength, null, 0, ref lpBytesReturned, IntPtr.Zero);
-			// As in requestIRQ, the result comes from GetLastError and not from the ioctl.
-			result = CESGetLastError ();
+			CESGetLastError ();
 
 			if(result == 0)
 				return false;

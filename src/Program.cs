@@ -8,18 +8,23 @@ namespace etray_smartdevice {
 
         [System.MTAThread]
 		static void Main() {
-			// A pending font update replaces the installed font before anything loads it. Move
-			// fails if the old file could not be deleted, and nothing here catches that.
+			// A pending font update replaces the installed font before anything loads it. If the old
+			// file cannot be deleted or replaced, that is traced, the installed font stays and the
+			// update is tried again at the next start.
 			if (System.IO.File.Exists(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF_UPDATE")) {
-				if (System.IO.File.Exists(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF")) {
-					System.IO.File.Delete(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF");
+				try {
 					if (System.IO.File.Exists(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF")) {
-						TraceMonitor.Write("Deleting HDWETRAY.TTF failed");
-					} else {
-						TraceMonitor.Write("Deleting HDWETRAY.TTF successfull");
+						System.IO.File.Delete(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF");
+						if (System.IO.File.Exists(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF")) {
+							TraceMonitor.Write("Deleting HDWETRAY.TTF failed");
+						} else {
+							TraceMonitor.Write("Deleting HDWETRAY.TTF successfull");
+						}
 					}
+					System.IO.File.Move(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF_UPDATE", SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF");
+				} catch (Exception ex) {
+					TraceMonitor.LogException(ex);
 				}
-				System.IO.File.Move(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF_UPDATE", SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF");
 				TraceMonitor.Flush();
 			}
 

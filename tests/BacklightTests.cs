@@ -15,7 +15,7 @@ namespace etray_smartdevice.Tests {
 			try {
 				SettingsSingleton.getInstance().PicoComModuleType = module;
 				new BacklightCtrlSmartDevice();
-				Assert.Equal(stored, keybd.GetValue("Contrast"));
+				Assert.Equal(stored, Registry.CurrentUser.OpenSubKey("ControlPanel\\Keybd").GetValue("Contrast"));
 			} finally {
 				SettingsSingleton.getInstance().PicoComModuleType = before;
 				Registry.CurrentUser.DeleteSubKeyTree("ControlPanel");

@@ -42,6 +42,7 @@ namespace etray_smartdevice.Tests {
 			string reopened = Receive("BUS_OFF", "WriteTotalTimeoutMultiplier");
 			Assert.Contains("BUS_ERROR", reopened);
 			Assert.Contains("Reinit can interface", reopened);
+			Assert.DoesNotContain("Reinit can interface failed", reopened);
 			Assert.Contains("CAN rx 0x7FF: 42", Receive("7FF#42", "CAN rx"));
 
 			long mark = Unit.TraceMark();

@@ -74,6 +74,10 @@ namespace etray_smartdevice.Tests {
 			File.WriteAllText(@"\FFSDISK\FONTS\ARIALUNI.TTF", "");
 			try {
 				Unit.RunForm(Unit.Nothing, Unit.Nothing);
+				// the program closes the keys it opened, so they are read through new ones
+				can = Registry.LocalMachine.OpenSubKey("Drivers\\BuiltIn\\CAN1");
+				desktop = Registry.LocalMachine.OpenSubKey("Explorer\\Desktop");
+				folders = Registry.LocalMachine.OpenSubKey("System\\Explorer\\Shell Folders");
 				Assert.Equal(Settings.PicoComType.PCcom, SettingsSingleton.getInstance().PicoComModuleType);
 				Assert.Equal(1, Registry.LocalMachine.OpenSubKey("drivers\\display\\LCD\\mode20").GetValue("contrastenable"));
 				Assert.Equal(250000, can.GetValue("Baudrate"));
@@ -83,7 +87,7 @@ namespace etray_smartdevice.Tests {
 				Assert.True(File.Exists(@"\FFSDISK\FONTS\ARIALUNI.TTF"));
 
 				Unit.RunForm(Unit.Nothing, Unit.Nothing);
-				Assert.Equal(@"\FFSDISK\FONTS", folders.GetValue("Fonts"));
+				Assert.Equal(@"\FFSDISK\FONTS", Registry.LocalMachine.OpenSubKey("System\\Explorer\\Shell Folders").GetValue("Fonts"));
 				Assert.False(File.Exists(@"\FFSDISK\FONTS\ARIALUNI.TTF"));
 			} finally {
 				SettingsSingleton.getInstance().PicoComModuleType = before;

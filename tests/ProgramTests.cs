@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -8,6 +9,8 @@ using etray_core;
 
 namespace etray_smartdevice.Tests {
 	public class ProgramTests {
+		static readonly MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+
 		[Fact]
 		public void Start_installs_the_font_update_registers_the_font_and_stores_the_forced_settings() {
 			string font = SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF";
@@ -16,7 +19,6 @@ namespace etray_smartdevice.Tests {
 			SettingsSingleton.getInstance().NavigationEnabled = false;
 			SettingsSingleton.getInstance().LogCANMessages = false;
 			long mark = Unit.TraceMark();
-			MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 			try {
 				Unit.Run(delegate() { main.Invoke(null, null); }, delegate(EtrayForm form) {
 					Assert.Equal("new", File.ReadAllText(font));
@@ -29,6 +31,37 @@ namespace etray_smartdevice.Tests {
 			} finally {
 				File.Delete(font);
 			}
+		}
+
+		[Fact]
+		public void A_font_that_cannot_be_removed_stays_and_its_update_waits_while_the_program_starts() {
+			string font = SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF";
+			File.WriteAllText(font, "old");
+			File.WriteAllText(font + "_UPDATE", "new");
+			Chattr("+i", font);
+			long mark = Unit.TraceMark();
+			try {
+				Unit.Run(delegate() { main.Invoke(null, null); }, delegate(EtrayForm form) {
+					Assert.Contains("Exception: ", Unit.TraceSince(mark, "AddFontFesource"));
+					Assert.Equal("old", File.ReadAllText(font));
+					Assert.True(File.Exists(font + "_UPDATE"));
+				}, Unit.Nothing);
+			} finally {
+				Chattr("-i", font);
+				File.Delete(font);
+				File.Delete(font + "_UPDATE");
+			}
+		}
+
+		/// <summary>
+		/// Sets or clears the immutable flag, which keeps even root from removing the file.
+		/// </summary>
+		static void Chattr(string flag, string path) {
+			ProcessStartInfo start = new ProcessStartInfo("chattr", flag + " \"" + path + "\"");
+			start.UseShellExecute = false;
+			Process chattr = Process.Start(start);
+			chattr.WaitForExit();
+			Assert.Equal(0, chattr.ExitCode);
 		}
 
 		[Fact]

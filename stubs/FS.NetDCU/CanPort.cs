@@ -2,7 +2,8 @@
 // and BridgeConnector call. It is no driver: the device "CID1:" is the file CID1 in the working
 // folder. Lines appended to it after the port opened are read as events: "123#0102AB" (hex
 // identifier, hex data, as cansend writes them) is a received frame, a line naming an event
-// (BUS_OFF, OVERRUN, WARNING, ...) is that event. Sent frames are appended to CID1.tx.
+// (BUS_OFF, OVERRUN, WARNING, ...) is that event. Sent frames are appended to CID1.tx. An open
+// port is exclusive: the device cannot be opened again until it is closed.
 using System;
 using System.IO;
 using System.Text;
@@ -75,13 +76,19 @@ namespace FS.NetDCU {
 		private CommTimeouts timeouts;
 
 		/// <summary>
-		/// Throws when the device file is missing. Only what is appended after this point is read.
+		/// Throws when the device file is missing or already open on a port. Only what is appended
+		/// after this point is read.
 		/// </summary>
 		public CanPort(string devname, CanAccess access) {
 			fileName = devname.TrimEnd(':');
-			input = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			// shares no reads, so a second port cannot open the device while this one is open
+			input = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Write);
 			input.Seek(0, SeekOrigin.End);
 			filter.mask = 0xFFFFFFFF;
+		}
+
+		public void Close() {
+			input.Close();
 		}
 
 		private int result(int code) {

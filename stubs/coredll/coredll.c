@@ -20,6 +20,12 @@ void *GetDC(void *hwnd)
 	return (void *)1;
 }
 
+int ReleaseDC(void *hwnd, void *hdc)
+{
+	(void)hwnd; (void)hdc;
+	return 1;
+}
+
 int ExtEscape(void *hdc, unsigned int escape, unsigned int inputSize, const unsigned char *input,
 		int outputSize, void *output)
 {
