@@ -61,13 +61,13 @@ namespace etray_smartdevice {
 		public static extern uint CECloseHandle(IntPtr hObject);
 
 		[DllImport("coredll.dll", EntryPoint = "ReadFile", SetLastError = true)]
-		public static extern unsafe uint CEReadFile(IntPtr hObject, void* lpBuffer, uint NumberOfBytesToRead, ref uint lpNumberOfBytesRead, IntPtr BlpOverLapped);
+		public static extern unsafe uint CEReadFile(IntPtr hObject, void* lpBuffer, uint NumberOfBytesToRead, ref uint lpNumberOfBytesRead, IntPtr lpOverlapped);
 
 		[DllImport("coredll.dll", EntryPoint = "SetFilePointer", SetLastError = true)]
-		public static extern uint CESetFilePointer(IntPtr hObject, uint lDistanceToMove, IntPtr ipDistanceToMoveHigh, uint dMovedMethod);
+		public static extern uint CESetFilePointer(IntPtr hObject, uint lDistanceToMove, IntPtr lpDistanceToMoveHigh, uint dwMoveMethod);
 
 		[DllImport("coredll.dll", EntryPoint = "GetLastError", SetLastError = true)]
-		public static extern uint CESGetLastError();
+		public static extern uint CEGetLastError();
 
 		[DllImport("coredll.dll", EntryPoint = "DeviceIoControl", SetLastError = true)]
 		internal static extern uint DeviceIoControlCE(IntPtr hDevice, uint dwIoControlCode, byte[] lpInBuffer, uint nInBufferSize, byte[] lpOutBuffer, uint nOutBufferSize, ref uint lpBytesReturned, IntPtr lpOverlapped);
@@ -544,7 +544,7 @@ namespace etray_smartdevice {
 			uint result;
 			byte[] pinBuffer;
 			uint lpBytesReturned;
-			uint IList_SDPCPCIIO_DBG_REQUEST_INTERRUPT = CTL_CODE (FILE_DEVICE_DIO, 0x29, METHOD_BUFFERED, FILE_ANY_ACCESS);
+			uint IOCTL_SDPCPCIIO_DBG_REQUEST_INTERRUPT = CTL_CODE (FILE_DEVICE_DIO, 0x29, METHOD_BUFFERED, FILE_ANY_ACCESS);
 
 			lpBytesReturned = 0;
 			uint u = pin;
@@ -553,8 +553,8 @@ namespace etray_smartdevice {
 			// http://technet.microsoft.com/en-us/library/bb596242.aspx
 			pinBuffer = BitConverter.GetBytes(u);
 
-			result = DeviceIoControlCE (DIOhandle, IList_SDPCPCIIO_DBG_REQUEST_INTERRUPT, pinBuffer, 4, null, 0, ref lpBytesReturned, System.IntPtr.Zero);
-			CESGetLastError ();
+			result = DeviceIoControlCE (DIOhandle, IOCTL_SDPCPCIIO_DBG_REQUEST_INTERRUPT, pinBuffer, 4, null, 0, ref lpBytesReturned, System.IntPtr.Zero);
+			CEGetLastError ();
 
 			if(result == 0)
 				return false;
@@ -608,14 +608,14 @@ namespace etray_smartdevice {
 				return false;
 			byte[] ieBuffer;
 			uint lpBytesReturned;
-			uint IList_SDPCPCIIO_DBG_INTERRUPT_DONE = CTL_CODE (FILE_DEVICE_DIO, 0x2B, METHOD_BUFFERED, FILE_ANY_ACCESS);
+			uint IOCTL_SDPCPCIIO_DBG_INTERRUPT_DONE = CTL_CODE (FILE_DEVICE_DIO, 0x2B, METHOD_BUFFERED, FILE_ANY_ACCESS);
 			ieBuffer = new byte[4];
 			lpBytesReturned = 0;
 
 			ieBuffer[0] = pin;
 			uint result;
 
-			result = DeviceIoControlCE (DIOhandle, IList_SDPCPCIIO_DBG_INTERRUPT_DONE, ieBuffer, 4, null, 0, ref lpBytesReturned, System.IntPtr.Zero);
+			result = DeviceIoControlCE (DIOhandle, IOCTL_SDPCPCIIO_DBG_INTERRUPT_DONE, ieBuffer, 4, null, 0, ref lpBytesReturned, System.IntPtr.Zero);
 			if(result == 0)
 				return false;
 			return true;
@@ -636,7 +636,7 @@ namespace etray_smartdevice {
 
 			uint pinBufferLength = (uint)pinBuffer.Length;
 			result = DeviceIoControlCE (DIOhandle, IOCTL_SDPCPCIIO_DBG_RELEASE_INTERRUPT, pinBuffer, pinBufferLength, null, 0, ref lpBytesReturned, IntPtr.Zero);
-			CESGetLastError ();
+			CEGetLastError ();
 
 			if(result == 0)
 				return false;
@@ -712,7 +712,7 @@ namespace etray_smartdevice {
 					CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 				}
 				
-				CESGetLastError();
+				CEGetLastError();
 
 				bool buttonNow = (newValue[0] == 0);
 				bool currentA, currentB;
@@ -724,7 +724,7 @@ namespace etray_smartdevice {
 					fixed(byte *buff = oldValue) {
 						CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 					}
-					CESGetLastError();
+					CEGetLastError();
 					currentA = ((oldValue[0] & 0x08) == 0x08);
 					currentB = ((oldValue[0] & 0x04) == 0x02);
 					currentA = ((oldValue[0] & 0x08) == 0x08);
@@ -737,7 +737,7 @@ namespace etray_smartdevice {
 					fixed(byte *buff = oldValue) {
 						CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 					}
-					CESGetLastError();
+					CEGetLastError();
 					currentA = ((oldValue[0] & 0x08) == 0x08);
 					currentB = ((oldValue[0] & 0x02) == 0x02);
 					currentA = ((oldValue[0] & 0x08) == 0x08);
