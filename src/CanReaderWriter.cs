@@ -24,7 +24,7 @@ namespace etray_smartdevice
         /// instance, so getInstance must have run first.
         /// </summary>
         private static CanReaderWriter m_Instance = null;
-        private static Thread t = null;
+        private static Thread readerThread = null;
         private Settings settings;
 
 
@@ -191,9 +191,9 @@ namespace etray_smartdevice
             }
 
             state = ReaderWriterStates.OK;
-            t = new Thread(m_Instance.run);
-            t.Priority = ThreadPriority.Highest;
-            t.Start();
+            readerThread = new Thread(m_Instance.run);
+            readerThread.Priority = ThreadPriority.Highest;
+            readerThread.Start();
         }
 
         /// <summary>

@@ -177,12 +177,12 @@ namespace etray_smartdevice {
 			TraceMonitor.Write("Entering determinePicocomType ...");
 			TraceMonitor.Flush();
 			try {
-				RegistryKey tcpKey;
+				RegistryKey identKey;
 				// A missing Ident key leaves PicoComModuleType at its previous value.
-				tcpKey = tcpKey = Registry.LocalMachine.OpenSubKey(@"Ident", false);
-				if (tcpKey != null) {
-					string str = (string)tcpKey.GetValue("Name");
-					tcpKey.Close();
+				identKey = Registry.LocalMachine.OpenSubKey(@"Ident", false);
+				if (identKey != null) {
+					string str = (string)identKey.GetValue("Name");
+					identKey.Close();
 					TraceMonitor.Write(string.Format("DeterminePicocomType from history, str == {0}", str));
 					TraceMonitor.Flush();
 					// A missing Name value gives null, so ToUpper throws; the catch below logs it
@@ -699,49 +699,49 @@ namespace etray_smartdevice {
 		{
 			// With no DIO handle the poll does nothing, so no key events come out.
 			if (DIOhandle != IntPtr.Zero) { // may happen that it is not connected on that device
-				byte[] oldValue = new byte[1];
-				byte[] newValue = new byte[1];
+				byte[] encoderBuffer = new byte[1];
+				byte[] buttonBuffer = new byte[1];
 				uint bytesRead = 0;
 				
 				bytesRead = 0;
 				// Offset 2 is read for the push button; it reads as pressed when the byte is 0.
 				CESetFilePointer (DIOhandle, (uint)2, System.IntPtr.Zero, 0); // 2: Middle, 1 on PCcom
 				
-				fixed(byte *buff = newValue)
+				fixed(byte *buff = buttonBuffer)
 				{
 					CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 				}
 				
 				CEGetLastError();
 
-				bool buttonNow = (newValue[0] == 0);
+				bool buttonNow = (buttonBuffer[0] == 0);
 				bool currentA, currentB;
 				// Mask results are overwritten by getPin below; only the pins (11 and 3 on
 				// PicoCom4, 11 and 9 otherwise) decide A and B.
 				if (PicoCom4) { //picocom4 or later
 					CESetFilePointer (DIOhandle, (uint)0, System.IntPtr.Zero, 0);
 
-					fixed(byte *buff = oldValue) {
+					fixed(byte *buff = encoderBuffer) {
 						CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 					}
 					CEGetLastError();
-					currentA = ((oldValue[0] & 0x08) == 0x08);
-					currentB = ((oldValue[0] & 0x04) == 0x02);
-					currentA = ((oldValue[0] & 0x08) == 0x08);
-					currentB = ((oldValue[0] & 0x02) == 0x02);
+					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
+					currentB = ((encoderBuffer[0] & 0x04) == 0x02);
+					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
+					currentB = ((encoderBuffer[0] & 0x02) == 0x02);
 					getPin (11, ref currentA);
 					getPin (3, ref currentB);
 				} else {  //picocom3
 					CESetFilePointer (DIOhandle, (uint)1, System.IntPtr.Zero, 0);
 					
-					fixed(byte *buff = oldValue) {
+					fixed(byte *buff = encoderBuffer) {
 						CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 					}
 					CEGetLastError();
-					currentA = ((oldValue[0] & 0x08) == 0x08);
-					currentB = ((oldValue[0] & 0x02) == 0x02);
-					currentA = ((oldValue[0] & 0x08) == 0x08);
-					currentB = ((oldValue[0] & 0x02) == 0x02);		
+					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
+					currentB = ((encoderBuffer[0] & 0x02) == 0x02);
+					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
+					currentB = ((encoderBuffer[0] & 0x02) == 0x02);		
 					getPin (11, ref currentA);
 					getPin (9, ref currentB);
 				}
