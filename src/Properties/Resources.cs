@@ -26,11 +26,9 @@ namespace etray_smartdevice.Properties
                 // The manager is created the first time it is used. There is no lock, so two
                 // threads that arrive together may each create one, and the last one assigned is
                 // kept.
-                if ((_resMgr == null))
+                if (_resMgr == null)
                 {
-                    System.Resources.ResourceManager temp
-                            = new global::System.Resources.ResourceManager("etray_smartdevice.Properties.Resources", typeof(etray_smartdevice.Properties.Resources).Assembly);
-                    _resMgr = temp;
+                    _resMgr = new global::System.Resources.ResourceManager("etray_smartdevice.Properties.Resources", typeof(etray_smartdevice.Properties.Resources).Assembly);
                 }
                 return _resMgr;
             }
