@@ -189,14 +189,14 @@ namespace etray_smartdevice {
 					// and the module type stays unchanged.
 					if (str.ToUpper() == "FSVYBRID") {
 	                    SettingsSingleton.getInstance().PicoComModuleType = Settings.PicoComType.Winter;
-					} else if (str.ToUpper() == ("PICOCOM4")) {
+					} else if (str.ToUpper() == "PICOCOM4") {
 						// Only this branch sets PicoCom4, which picks the pin layout readState
 						// uses.
 						PicoCom4 = true;
 						SettingsSingleton.getInstance().PicoComModuleType = Settings.PicoComType.PCcom;
-					} else if (str.ToUpper() == ("PICOCOM3")) {
+					} else if (str.ToUpper() == "PICOCOM3") {
 						SettingsSingleton.getInstance().PicoComModuleType = Settings.PicoComType.PicoCom3_16k;
-					} else if (str.ToUpper() == ("PICOCOM2")) {
+					} else if (str.ToUpper() == "PICOCOM2") {
 						SettingsSingleton.getInstance().PicoComModuleType = Settings.PicoComType.PicoCom2_24k;
 					} else { //unknown 
 						TraceMonitor.Write(string.Format("DeterminePicocomType from history failed, str == {0}", str));
@@ -702,10 +702,8 @@ namespace etray_smartdevice {
 				byte[] encoderBuffer = new byte[1];
 				byte[] buttonBuffer = new byte[1];
 				uint bytesRead = 0;
-				
-				bytesRead = 0;
 				// Offset 2 is read for the push button; it reads as pressed when the byte is 0.
-				CESetFilePointer (DIOhandle, (uint)2, System.IntPtr.Zero, 0); // 2: Middle, 1 on PCcom
+				CESetFilePointer (DIOhandle, 2, System.IntPtr.Zero, 0); // 2: Middle, 1 on PCcom
 				
 				fixed(byte *buff = buttonBuffer)
 				{
@@ -719,20 +717,18 @@ namespace etray_smartdevice {
 				// Mask results are overwritten by getPin below; only the pins (11 and 3 on
 				// PicoCom4, 11 and 9 otherwise) decide A and B.
 				if (PicoCom4) { //picocom4 or later
-					CESetFilePointer (DIOhandle, (uint)0, System.IntPtr.Zero, 0);
+					CESetFilePointer (DIOhandle, 0, System.IntPtr.Zero, 0);
 
 					fixed(byte *buff = encoderBuffer) {
 						CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
 					}
 					CEGetLastError();
 					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
-					currentB = ((encoderBuffer[0] & 0x04) == 0x02);
-					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
 					currentB = ((encoderBuffer[0] & 0x02) == 0x02);
 					getPin (11, ref currentA);
 					getPin (3, ref currentB);
 				} else {  //picocom3
-					CESetFilePointer (DIOhandle, (uint)1, System.IntPtr.Zero, 0);
+					CESetFilePointer (DIOhandle, 1, System.IntPtr.Zero, 0);
 					
 					fixed(byte *buff = encoderBuffer) {
 						CEReadFile(DIOhandle, buff, 1, ref bytesRead, System.IntPtr.Zero);
@@ -740,8 +736,6 @@ namespace etray_smartdevice {
 					CEGetLastError();
 					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
 					currentB = ((encoderBuffer[0] & 0x02) == 0x02);
-					currentA = ((encoderBuffer[0] & 0x08) == 0x08);
-					currentB = ((encoderBuffer[0] & 0x02) == 0x02);		
 					getPin (11, ref currentA);
 					getPin (9, ref currentB);
 				}
