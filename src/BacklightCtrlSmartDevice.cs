@@ -12,8 +12,7 @@ namespace etray_smartdevice
         /// <summary>
         /// Display escape code passed to ExtEscape for contrast commands.
         /// </summary>
-        const
-        int CONTRASTCOMMAND = 0x1805;
+        const int CONTRASTCOMMAND = 0x1805;
 
         enum ContrastCommand : byte
         {
@@ -56,7 +55,6 @@ namespace etray_smartdevice
             // Byte 0 is 1, which matches ContrastSet in the enum above. The value goes little
             // endian into bytes 4 and 5.
             byte[] inBuffer = new byte[8] { 1, 0, 0, 0, 0, 0, 0, 0 };
-            int returncode;
 
             /* desktop context */
             hdc = GetDC(IntPtr.Zero);
@@ -73,7 +71,7 @@ namespace etray_smartdevice
             inBuffer[5] = (byte)(cval >> 8);
             
 
-            returncode = ExtEscape(hdc, CONTRASTCOMMAND, 8, inBuffer, 0, System.IntPtr.Zero);
+            ExtEscape(hdc, CONTRASTCOMMAND, 8, inBuffer, 0, System.IntPtr.Zero);
             ReleaseDC(IntPtr.Zero, hdc);
 
             TraceMonitor.Debug(string.Format("BacklightCtrl.ApplyNewValue({0})", Contrast));
