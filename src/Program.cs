@@ -9,8 +9,8 @@ namespace etray_smartdevice {
         [System.MTAThread]
 		static void Main() {
 			// A pending font update replaces the installed font before anything loads it. If the old
-			// file cannot be deleted or replaced, that is traced, the installed font stays and the
-			// update is tried again at the next start.
+			// file cannot be deleted or the update cannot be moved in its place, the exception is
+			// traced and the update is tried again at the next start.
 			if (System.IO.File.Exists(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF_UPDATE")) {
 				try {
 					if (System.IO.File.Exists(SettingsSingleton.getInstance().FontPath + "HDWETRAY.TTF")) {
